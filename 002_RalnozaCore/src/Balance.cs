@@ -153,7 +153,7 @@ public sealed record Balance
     /// <summary>Applies a difficulty preset's multipliers: the easy preset slows heat gain and traces.</summary>
     public Balance For(Difficulty difficulty)
     {
-        if (difficulty != Difficulty.Easy)
+        if (difficulty != Difficulty.Story)
         {
             // Returns a copy even when nothing changes, so callers always get a separate instance
             // from the one they called on.

@@ -66,7 +66,7 @@ public static class GameQueries
     /// <summary>The contracts the board lists, in the order it shows them — non-accepted after accepted, then by standing
     /// required, then by payout.</summary>
     public static IReadOnlyList<Contract> ListedContracts(GameState state) => state.Contracts
-        .Where(c => c.State is ContractState.Offered or ContractState.Declined)
+        .Where(c => c.State is ContractState.Offered or ContractState.Accepted)
         .OrderBy(c => c.State != ContractState.Accepted)
         .ThenBy(c => c.MinStanding)
         .ThenBy(c => c.Payout)

@@ -210,11 +210,11 @@ public sealed partial class ScriptHost : IDisposable
                     var t = _simulation.State.RunningTools.FirstOrDefault(t => t.Id == toolRunId);
 
                     // Completed without a finishing event reaching the script.
-                    if (t is not { State: ToolRunState.Completed })
+                    if (t is not { State: ToolRunState.Holding })
                         continue;
 
                     run.Tools.Remove(toolRunId);
-                    pending.Promise.Resolve(JsValue.True);
+                    pending.Promise.Resolve(JsBoolean.True);
                 }
 
                 // The budget is per run-to-completion, as with any script.
@@ -266,9 +266,9 @@ public sealed partial class ScriptHost : IDisposable
         {
             // A command it did not understand, or a shell-only command such as
             // ingest: the shell reports it the same way it does to a player.
-            var error = result.Lines.FirstOrDefault(l => l.Text is not null && l.Tone == Tone.Error);
+            var error = result.Lines.FirstOrDefault(l => l.Text is not null && l.Tone == Tone.Warning);
             if (error is not null) promise.Reject(Error(run, error.Text!.Key));
-            else promise.Resolve(JsValue.True);
+            else promise.Resolve(JsBoolean.True);
             return promise.Promise;
         }
 
@@ -286,14 +286,14 @@ public sealed partial class ScriptHost : IDisposable
             if (outcome.Events.OfType<LoginFailed>().Any())
                 promise.Reject(Error(run, "error.script.login_failed"));
             else
-                promise.Resolve(JsValue.True);
+                promise.Resolve(JsBoolean.True);
             return promise.Promise;
         }
 
         var tool = _simulation.State.RunningTools.FirstOrDefault(t => t.Id == started.RunId);
-        if (tool is null || tool.State == ToolRunState.Completed)
+        if (tool is null || tool.State == ToolRunState.Holding)
         {
-            promise.Resolve(JsValue.True);
+            promise.Resolve(JsBoolean.True);
             return promise.Promise;
         }
 
@@ -306,7 +306,7 @@ public sealed partial class ScriptHost : IDisposable
         switch (e)
         {
             case ToolFinished t when run.Tools.Remove(t.RunId, out var pending):
-                if (t.Success) pending.Promise.Resolve(JsValue.True);
+                if (t.Success) pending.Promise.Resolve(JsBoolean.True);
                 else pending.Promise.Reject(Error(run, t.Message?.Key ?? "error.script.failed"));
                 break;
 
@@ -315,7 +315,7 @@ public sealed partial class ScriptHost : IDisposable
             // attempt and a second one succeeds just as well.
             case PasswordCracked c:
                 foreach (var (toolRunId, pending) in run.Tools.Where(t =>
-                    t.Value.Kind is ToolKind.CrackAccount or ToolKind.CrackSimulator or ToolKind.BypassAdmin
+                    t.Value.Kind is ToolKind.DictionaryCracker or ToolKind.BruteCracker or ToolKind.QuantumCracker
                     && t.Value.Arg == c.Account).ToList())
                 {
                     run.Tools.Remove(toolRunId);
@@ -351,6 +351,19 @@ public sealed partial class ScriptHost : IDisposable
         or TimeoutException
         or Acornima.ParseErrorException
         or Jint.Runtime.ExecutionCanceledException;
+
+    /// A fault Jint threw out of the run: its own words, and the script's line where Jint
+    /// names one (the wrapper's first line is not the script's).
+    private static void Fail(ScriptRun run, Exception ex)
+    {
+        var (message, line) = ex switch
+        {
+            Acornima.ParseErrorException parse => (parse.Description, (int?)parse.LineNumber),
+            Jint.Runtime.JavaScriptException js => (js.Message, js.Location.Start.Line),
+            _ => (ex.Message, null),
+        };
+        Fail(run, message, line > 0 ? Math.Max(1, line.Value - 1) : null);
+    }
 
     private static void Fail(ScriptRun run, string message, int? line)
     {

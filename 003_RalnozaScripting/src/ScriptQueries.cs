@@ -37,7 +37,7 @@ public static class ScriptQueries
                 // then hosts by address in ordinal order, so the list is stable across cultures.
                 return s.Player.KnownHosts.Select(id => s.World.Hosts.GetValueOrDefault(id))
                     .OfType<Host>()
-                    .OrderBy(h => h.Kind != HostKind.Rig)
+                    .OrderBy(h => h.Id != Ralnoza.Core.Rig.RigState.HostId)
                     .ThenBy(h => h.Address, System.StringComparer.Ordinal)
                     .Select(h => new { address = h.Address, name = h.Name, kind = h.Kind.ToString().ToLowerInvariant(), admin = GameQueries.HasAdmin(s, h) })
                     .ToList();
@@ -100,7 +100,7 @@ public static class ScriptQueries
                 }).ToList();
             case "trace":
                 TraceProgress trace = TraceSystem.Progress(s, catalog);
-                bool running = s.RunningTools.Any(t => catalog.Tools[t.ToolId].Kind == ToolKind.Tracker);
+                bool running = s.RunningTools.Any(t => catalog.Tools[t.ToolId].Kind == ToolKind.TraceTracker);
                 return new
                 {
                     active = trace.Active,
@@ -121,7 +121,7 @@ public static class ScriptQueries
                         client = target.Name,
                         address = target.Address,
                         payout = c.Payout,
-                        ready = c.State == ContractState.Accepted && GameQueries.Progress(s, c) == ContractProgress.Finished,
+                        ready = c.State == ContractState.Accepted && GameQueries.Progress(s, c) == ContractProgress.Done,
                     };
                 }).ToList();
             case "status":

@@ -70,9 +70,9 @@ public sealed class ScriptSandbox
         // Every script runs in strict mode under all four limits at once; whichever is hit first
         // ends the run.
         options.Strict();
-        options.Constraints.MaxStatements(_limits.MaxStatements);
-        options.Constraints.LimitMemory(_limits.MaxMemoryBytes);
+        options.MaxStatements(_limits.MaxStatements);
+        options.LimitMemory(_limits.MaxMemoryBytes);
         options.LimitRecursion(_limits.MaxRecursionDepth);
-        options.Constraints.TimeoutInterval(_limits.EffectiveTimeout);
+        options.TimeoutInterval(_limits.EffectiveTimeout);
     }
 }

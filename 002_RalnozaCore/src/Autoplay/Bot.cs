@@ -256,8 +256,8 @@ public sealed class BalanceBot : IDisposable
             if (def is null) continue;
             int? correct = def.Kind == TicketKind.Puzzle ? def.CorrectOption : null;
             // A refused clean attempt falls back to routed, which takes no option.
-            if (!_execute(new WorkTicketCommand(def.Id, Approach.Clean, correct)).Ok)
-                _execute(new WorkTicketCommand(def.Id, Approach.Routed, null));
+            if (!_execute(new WorkTicketCommand(def.Id, Approach.Careful, correct)).Ok)
+                _execute(new WorkTicketCommand(def.Id, Approach.Delegate, null));
         }
         if (State.DayJob.Chat is { Answer: null, DefId: var defId }
             && Catalog.Chats.FirstOrDefault(c => c.Id == defId) is { } chat)

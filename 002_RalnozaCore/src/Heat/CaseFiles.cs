@@ -105,8 +105,8 @@ public static class CaseFiles
             if (!state.World.Hosts.TryGetValue(at, out var host)) break;
             var link = Ralnoza.Core.Systems.InvestigationSystem.LinkOf(host, connectionId);
             var kind = link == null ? TrailLink.Missing
-                : !link.Gap ? TrailLink.Clean
-                : link.GapExamined ? TrailLink.ExaminedGap : TrailLink.UnexaminedGap;
+                : !link.Gap ? TrailLink.Intact
+                : link.GapExamined ? TrailLink.GapExamined : TrailLink.Gap;
             // What the answering log *claims* - not whether it is true.
             var leadsToRig = link?.FromHostId == "rig.player";
             // The last hop added is the one whose link is missing or claims the rig, which is what

@@ -24,4 +24,7 @@ public enum ExposureVerdict
 
     /// <summary>Every file complainant's record is opaque or quantum - nobody with standing to open a case reads them.</summary>
     NobodyLooks,
+
+    /// <summary>Hostile traces with no recorded source: the player is named at once, no trail to walk.</summary>
+    Identified,
 }

@@ -1,10 +1,5 @@
 using Ralnoza.Core.Loc;
 using Ralnoza.Core.Net;
-using Ralnoza.Core.Hosts;
-using Ralnoza.Core.Civilian;
-using Ralnoza.Core.Content;
-using Ralnoza.Core.Ai;
-using Ralnoza.Core.Run;
 
 namespace Ralnoza.Core.Narration;
 
@@ -34,7 +29,7 @@ public static class EventNarrator
                 return Say(Tone.Info, "toast.connected");
             // Only an ordinary end gets a toast; a connection closed for any other reason falls
             // through to the default and returns null.
-            case ConnectionClosed { Reason: CloseReason.Ended }:
+            case ConnectionClosed { Reason: CloseReason.Player }:
                 return Say(Tone.Neutral, "toast.disconnected");
             case LoginSucceeded a:
                 return Say(Tone.Good, "toast.login_ok", ("account", a.Account));

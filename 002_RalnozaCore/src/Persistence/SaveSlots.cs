@@ -92,7 +92,7 @@ public sealed class SaveSlots
     /// </summary>
     public void Autosave(GameState state)
     {
-        if (state.Outcome != GameOutcome.Playing)
+        if (state.Outcome != GameOutcome.None)
         {
             return;
         }
@@ -132,7 +132,7 @@ public sealed class SaveSlots
     /// </summary>
     public Loc.LocText? SaveAs(GameState state, string name)
     {
-        if (state.Outcome != GameOutcome.Playing)
+        if (state.Outcome != GameOutcome.None)
         {
             return Ralnoza.Core.Loc.LocText.Of("error.game.over");
         }

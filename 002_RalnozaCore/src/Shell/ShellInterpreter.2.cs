@@ -40,8 +40,8 @@ public static class ShellInterpreter
             case "hosts":
                 // Public hosts sort first, because false orders before true; inside each group the
                 // order is by address, ordinal and case-sensitive.
-                foreach (var known in KnownHosts(state).OrderBy(h => h.Kind != HostKind.Public).ThenBy(h => h.Address, StringComparer.Ordinal))
-                    lines.Add(ShellLine.Plain($"{known.Address,-30} {known.Name}", known.Kind == HostKind.Public ? Tone.Info : Tone.Neutral));
+                foreach (var known in KnownHosts(state).OrderBy(h => h.Kind != HostKind.PublicServer).ThenBy(h => h.Address, StringComparer.Ordinal))
+                    lines.Add(ShellLine.Plain($"{known.Address,-30} {known.Name}", known.Kind == HostKind.PublicServer ? Tone.Info : Tone.Neutral));
                 return Emit(null);
 
             case "route":
@@ -250,8 +250,8 @@ public static class ShellInterpreter
                 {
                     // An entry is flagged if it belongs to this connection or came straight from
                     // the rig. Gap entries are never flagged.
-                    bool incriminating = entry.ConnectionId == connection.Id || entry.FromHostId == GameState.RigHostId;
-                    string from = entry.FromHostId == GameState.RigHostId ? "rig"
+                    bool incriminating = entry.ConnectionId == connection.Id || entry.FromHostId == Rig.RigState.HostId;
+                    string from = entry.FromHostId == Rig.RigState.HostId ? "rig"
                         : state.World.Hosts.TryGetValue(entry.FromHostId, out var f) ? f.Address : entry.FromHostId;
                     string text = entry.Gap ? "-- gap --" : $"{entry.Kind,-12} <- {from} {entry.Subject}".TrimEnd();
                     lines.Add(ShellLine.Plain($"#{entry.Id,-5} d{entry.Day,-3} {text}",
@@ -310,7 +310,7 @@ public static class ShellInterpreter
                 foreach (var contract in Listed(state))
                 {
                     var victim = state.World.Hosts[contract.TargetHostId];
-                    string what = contract.Type == ContractType.Steal ? "steal " : "delete";
+                    string what = contract.Type == ContractType.StealFile ? "steal " : "delete";
                     lines.Add(ShellLine.Plain($"{n++,2}  {contract.State.ToString().ToLowerInvariant(),-9} {contract.Payout,6} cr  {what} {contract.FileName} @ {victim.Address}",
                         contract.State == ContractState.Accepted ? Tone.Info : Tone.Neutral));
                 }

@@ -40,7 +40,7 @@ public static class ScriptedAdvisor
 
         // Contracts: accepted ones first, then by standing and payout.
         var listed = state.Contracts
-            .Where(c => c.State is ContractState.Available or ContractState.Accepted)
+            .Where(c => c.State is ContractState.Offered or ContractState.Accepted)
             .OrderBy(c => c.State != ContractState.Accepted).ThenBy(c => c.MinStanding).ThenBy(c => c.Payout).ToList();
         Contract? deliverable = listed.FirstOrDefault(c =>
             c.State == ContractState.Accepted && ContractSystem.Progress(state, c) == ContractProgress.Done);
@@ -87,7 +87,7 @@ public static class ScriptedAdvisor
             if (blocker != null && Purchase(state, catalog, blocker) != null) return blocker;
 
             Contract? next = listed.FirstOrDefault(c =>
-                c.State == ContractState.Available && state.Player.Standing >= c.MinStanding && Blocker(state, catalog, c) == null);
+                c.State == ContractState.Offered && state.Player.Standing >= c.MinStanding && Blocker(state, catalog, c) == null);
             if (next != null) return Say("advice.accept", [$"accept {listed.IndexOf(next) + 1}"]);
             if (accepted.Count == 0) return Say("advice.idle", []);
 
@@ -338,7 +338,7 @@ public static class ScriptedAdvisor
         bool leavesNothing = log.Version >= 2;
 
         var relays = state.Player.KnownHosts.Select(id => state.World.Hosts.GetValueOrDefault(id))
-            .OfType<Host>().Where(h => h.Kind == HostKind.Normal && h.ProxyLevel == 0 && ConnectionSystem.HasAdmin(state, h))
+            .OfType<Host>().Where(h => h.Kind == HostKind.Relay && h.ProxyLevel == 0 && ConnectionSystem.HasAdmin(state, h))
             .OrderBy(h => h.Address, StringComparer.Ordinal);
 
         foreach (var relay in relays)
@@ -352,7 +352,7 @@ public static class ScriptedAdvisor
 
             // Disputed lines are access entries from other connections with no matching login
             // entry; the current connection's own line is never counted.
-            var disputed = relay.Logs.Where(l => l.Kind == LogKind.Access && (leavesNothing || !l.Gap)
+            var disputed = relay.Logs.Where(l => l.Kind == LogKind.Connection && (leavesNothing || !l.Gap)
                 && l.ConnectionId != state.Connection?.Id
                 && !relay.Logs.Any(o => o.ConnectionId == l.ConnectionId && o.Kind == LogKind.Login)).ToList();
             var connection = state.Connection;
@@ -388,7 +388,7 @@ public static class ScriptedAdvisor
         var log = ToolLibrary.BestOwned(state.Rig, catalog, ToolKind.LogDeleter);
         if (log == null || log.Version < 2) return null;
         var target = state.World.Hosts[conn.TargetHostId];
-        if (target.Kind == HostKind.Normal || target.NoInvestigation
+        if (target.Kind == HostKind.Relay || target.NoInvestigation
             || ContractSystem.IsAuthorised(state, target.Id)) return null;
 
         // Connections counted as yours are tonight's connections to this host, investigations now
@@ -396,7 +396,7 @@ public static class ScriptedAdvisor
         var mine = state.NightConnections.Where(r => r.TargetHostId == target.Id).Select(r => r.ConnectionId)
             .Concat(state.Investigations.Where(i => i.CurrentHostId == target.Id).Select(i => i.ConnectionId))
             .Append(conn.Id).ToHashSet();
-        var hostile = target.Logs.FirstOrDefault(l => l.Kind == LogKind.Access && mine.Contains(l.ConnectionId)
+        var hostile = target.Logs.FirstOrDefault(l => l.Kind == LogKind.Connection && mine.Contains(l.ConnectionId)
             && target.Logs.Any(o => o.ConnectionId == l.ConnectionId && o.IsHostile));
         if (hostile == null) return null;
 
@@ -429,7 +429,7 @@ public static class ScriptedAdvisor
     {
         int capacity = RigStats.Compute(state.Rig, catalog).MaxRelays;
         var route = state.Player.KnownHosts.Select(id => state.World.Hosts.GetValueOrDefault(id))
-            .OfType<Host>().Where(h => h.Kind == HostKind.Normal && h.Id != target.Id)
+            .OfType<Host>().Where(h => h.Kind == HostKind.Relay && h.Id != target.Id)
             .OrderByDescending(h => ConnectionSystem.HasAdmin(state, h)).ThenBy(h => h.Address, StringComparer.Ordinal)
             .Take(Math.Min(capacity, 3)).Reverse().ToList();
         route.Add(target);

@@ -49,12 +49,11 @@ public static class SituationReport
         if (rented > 0)
             text.AppendLine(inv, $"QPU: {rented} qubits rented for tonight");
 
-        // Ids missing from the catalog drop out through OfType; exploits and keys are left out of
-        // this list, and the rest are ordered by kind, then by version.
+        // Ids missing from the catalog drop out through OfType; the rest are ordered by kind, then
+        // by version.
         List<string> tools = state.Rig.Software
             .Select(id => catalog.Tools.GetValueOrDefault(id))
             .OfType<ToolDef>()
-            .Where(t => t.Kind is not (ToolKind.Exploit or ToolKind.Key))
             .OrderBy(t => t.Kind).ThenBy(t => t.Version)
             .Select(t => $"{t.Family} v{t.Version} ({t.Kind})")
             .ToList();
@@ -67,7 +66,7 @@ public static class SituationReport
         foreach (Host host in player.KnownHosts
             .Select(id => state.World.Hosts.GetValueOrDefault(id))
             .OfType<Host>()
-            .OrderBy(h => h.Kind != HostKind.Router)
+            .OrderBy(h => h.Kind != HostKind.Relay)
             .ThenBy(h => h.Address, StringComparer.Ordinal))
         {
             string mine = ConnectionSystem.HasAdmin(state, host) ? " [you hold admin here]" : "";
@@ -162,7 +161,7 @@ public static class SituationReport
             List<string> bypassed = state.RunningTools
                 .Where(t => t.State == ToolRunState.Holding)
                 .Select(t => catalog.Tools[t.ToolId].Kind)
-                .Where(k => k is ToolKind.ProxyBypass or ToolKind.FirewallBypass or ToolKind.MonitorControl)
+                .Where(k => k is ToolKind.ProxyBypass or ToolKind.FirewallBypass or ToolKind.MonitorBypass)
                 .Select(k => k.ToString()).ToList();
             if (bypassed.Count > 0)
                 text.AppendLine("  BYPASSED: " + string.Join(", ", bypassed));

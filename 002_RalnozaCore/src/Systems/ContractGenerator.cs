@@ -72,7 +72,7 @@ internal static class ContractGenerator
         // A standing of 0 or 1 allows difficulty 1, standing 4 allows difficulty 3.
         var maxDifficulty = MaxDifficulty(state.Player.Standing);
         var pool = state.World.Hosts.Values
-            .Where(h => h.Kind != HostKind.Endpoint && !h.NoInvestigation && !h.Reserved
+            .Where(h => h.Kind != HostKind.Personal && !h.NoInvestigation && !h.Reserved
                 && h.Difficulty <= maxDifficulty && !busy.Contains(h.Id))
             .OrderBy(h => h.Id, StringComparer.Ordinal).ToList();
 

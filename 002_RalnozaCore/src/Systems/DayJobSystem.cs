@@ -119,7 +119,7 @@ internal static class DayJobSystem
     {
         var state = ctx.State;
         var job = state.DayJob;
-        if (state.Clock.Phase != DayPhase.Work) return SimContext.Err("error.work.not_at_work");
+        if (state.Clock.Phase != Time.Phase.Day) return SimContext.Err("error.work.not_at_work");
         var chat = job.Chat;
         // A chat already answered counts as no chat, so the same chat cannot be answered twice.
         var def = chat is not null && chat.Answer is null
@@ -187,7 +187,7 @@ internal static class DayJobSystem
     {
         var state = ctx.State;
         var job = state.DayJob;
-        if (state.Clock.Phase != DayPhase.Work) return SimContext.Err("error.work.not_at_work");
+        if (state.Clock.Phase != Time.Phase.Day) return SimContext.Err("error.work.not_at_work");
         if (!job.Employed) return SimContext.Err("error.work.unemployed");
 
         var ticket = job.Today.FirstOrDefault(t => t.DefId == cmd.TicketId);

@@ -53,7 +53,7 @@ internal static class EconomySystem
         s.Rig.Installed.TryGetValue(part.Slot, out var previous);
         if (previous != null) s.Rig.Inventory.Add(previous);
         s.Rig.Installed[part.Slot] = part.Id;
-        if (part.Slot is RigSlot.Gpu or RigSlot.Coprocessor or RigSlot.MemoryBank)
+        if (part.Slot is RigSlot.Gpu or RigSlot.Cpu or RigSlot.Memory)
             s.Player.AbandonedCracks.Clear(); // resuming a half-finished crack is hardware + ice, not memory
         ctx.Emit(new PartInstalled(part.Id, previous));
         return null;
@@ -95,7 +95,7 @@ internal static class EconomySystem
         // job completes overnight.
         s.Player.DirtyCredits -= cmd.Amount;
         // Invoice waits InvoiceDays; the mixer is always ready the next day but adds heat instead.
-        var ready = s.Clock.Day + (cmd.Method == LaunderingMethod.Invoice ? ctx.Balance.InvoiceDays : 1);
+        var ready = s.Clock.Day + (cmd.Method == LaunderingMethod.Invoices ? ctx.Balance.InvoiceDays : 1);
         s.LaunderingJobs.Add(new LaunderingJob { Amount = cmd.Amount, Method = cmd.Method, ReadyDay = ready });
         ctx.Emit(new LaunderingStarted(cmd.Amount, cmd.Method, ready));
         EmitCredits(ctx);
@@ -180,7 +180,7 @@ internal static class EconomySystem
         foreach (var job in s.LaunderingJobs.Where(j => j.ReadyDay <= newDay).ToList())
         {
             s.LaunderingJobs.Remove(job);
-            var fee = job.Method == LaunderingMethod.Invoice ? ctx.Balance.InvoiceFee : ctx.Balance.MixerFee;
+            var fee = job.Method == LaunderingMethod.Invoices ? ctx.Balance.InvoiceFee : ctx.Balance.MixerFee;
             // The fee is rounded up in the house's favour: 1001 at a 0.1 fee costs 101, paying out
             // 900.
             var clean = job.Amount - (long)Math.Ceiling(job.Amount * fee);

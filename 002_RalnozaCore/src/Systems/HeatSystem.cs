@@ -27,7 +27,7 @@ internal static class HeatSystem
         {
             p.HeatStage++;
             Trigger(ctx, p.HeatStage);
-            if (ctx.State.Outcome != GameOutcome.Playing) return;
+            if (ctx.State.Outcome != GameOutcome.None) return;
         }
         // Stages fall back only once heat drops HeatStageRearm below a threshold, so hovering near
         // one cannot retrigger its penalty.

@@ -31,7 +31,7 @@ internal static class InvestigationSystem
         {
             var host = s.World.Hosts[link.TargetHostId];
             var verdict = Verdict(s, link);
-            if (verdict != ExposureVerdict.Investigate) continue;
+            if (verdict != ExposureVerdict.WillOpenCase) continue;
             var inv = new Investigation
             {
                 Id = s.NextId(), ConnectionId = link.ConnectionId,
@@ -76,12 +76,12 @@ internal static class InvestigationSystem
 
         // A hostile log with no recorded source identifies the player at once instead of opening a
         // trail.
-        return LinkOf(host, record.ConnectionId) == null ? ExposureVerdict.Identified : ExposureVerdict.Investigate;
+        return LinkOf(host, record.ConnectionId) == null ? ExposureVerdict.Identified : ExposureVerdict.WillOpenCase;
     }
 
     /// <summary>The log entry recording where a connection came from, or null where the trail ends.</summary>
     public static LogEntry? LinkOf(Host host, long connectionId) =>
-        host.Logs.FirstOrDefault(l => l.Kind == LogKind.Link && l.ConnectionId == connectionId);
+        host.Logs.FirstOrDefault(l => l.Kind == LogKind.Connection && l.ConnectionId == connectionId);
 
     /// <summary>What tonight's work will turn up, without doing it.</summary>
     public static (CaseForecast Forecast, LogEntry? Link) Peek(GameState s, Investigation investigation)
@@ -93,7 +93,7 @@ internal static class InvestigationSystem
         // A gap in the continuity: travel stalls while it is looked into
         if (link.Gap && !link.GapExamined) return (CaseForecast.Delayed, link);
 
-        return (link.FromHostId == "rig.player" ? CaseForecast.Identified : CaseForecast.Advances, link);
+        return (link.FromHostId == "rig.player" ? CaseForecast.Identified : CaseForecast.Advance, link);
     }
 
     /// <summary>One night of case-file work. Returns true if this investigation represents player activity.</summary>

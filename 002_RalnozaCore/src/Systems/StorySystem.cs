@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Ralnoza.Core.Commands;
 using Ralnoza.Core.Contracts;
 using Ralnoza.Core.Loc;
 using Ralnoza.Core.Story;
@@ -35,7 +34,7 @@ internal static class StorySystem
     {
         var beats = ctx.Catalog.Story.Beats;
         // Once the run has an outcome, no beat fires, even if its evidence is present.
-        if (beats.Count == 0 || ctx.State.Outcome != RunOutcome.Ongoing) return;
+        if (beats.Count == 0 || ctx.State.Outcome != GameOutcome.None) return;
 
         StoryState story = ctx.State.Story;
         IReadOnlyList<IGameEvent> events = ctx.Events;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Ralnoza.Core.Data;
 using Ralnoza.Core.Net;
 using Ralnoza.Core.World;
 

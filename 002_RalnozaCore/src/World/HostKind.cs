@@ -22,4 +22,6 @@ public enum HostKind
     Cloud,
     Personal,
     QuantumNode,
+    /// <summary>The player's own network; never scouted or offered as a target.</summary>
+    HomeNetwork,
 }

@@ -73,8 +73,8 @@ public sealed class LogEntry
     /// against the host.
     /// </summary>
     [JsonIgnore]
-    public bool IsHostile => Kind is LogKind.AuthFailed or LogKind.RecordChanged or LogKind.Delete
-        or LogKind.FileOpen or LogKind.Copy or LogKind.Modify;
+    public bool IsHostile => Kind is LogKind.AuthFailed or LogKind.RecordChanged or LogKind.FileDeleted
+        or LogKind.Intrusion or LogKind.FileCopied or LogKind.FileUploaded;
 }
 
 public sealed class Host
