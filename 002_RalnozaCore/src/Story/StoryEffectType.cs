@@ -113,4 +113,10 @@ public enum StoryEffectType
     /// effect's moment.
     /// </summary>
     WithdrawContract,
+
+    /// <summary>
+    /// The chat answer puts you down as the lead author: the work desk says so under the reply.
+    /// Changes no state.
+    /// </summary>
+    SetLeadAuthor,
 }
