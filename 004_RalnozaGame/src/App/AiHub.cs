@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 using Ralnoza.Ai;
 using Ralnoza.Ai.Process;
 using Ralnoza.Ai.Providers;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace Ralnoza.Game.App;
 

@@ -33,7 +33,7 @@ public partial class DemoDriver : Node
         Room.DemoMode = true;
         G.Ai.ForceScripted = true;
         // A fixed seed keeps the session the same from run to run, so the screenshots line up.
-        G.NewGame("Alex Kim", "nullroute", Difficulty.Normal, seed: 20351110UL);
+        G.NewGame("Alex Kim", "nullroute", Difficulty.Operator, seed: 20351110UL);
         await Frames(20);
         await Shot("02_room");
 
@@ -61,7 +61,7 @@ public partial class DemoDriver : Node
         await ToSignal(GetTree().CreateTimer(1.2), SceneTreeTimer.SignalName.Timeout);
         Check("Esc stands up", !Host.Room.Seated);
         // Sits straight back down without waiting, since standing up was only there to be checked.
-        Host!.Room.SitDown(instant: true);
+        Host!.Room.SitDown(instantly: true);
         await Frames(6);
         await Shot("02_desktop");
 
@@ -73,16 +73,16 @@ public partial class DemoDriver : Node
         await Frames(6);
         await Shot("03_route_planned");
         G.Do(new ConnectCommand(G.PlannedRoute.ToArray()));
-        Start(ToolKind.Stealth);
-        Start(ToolKind.Trace);
+        Start(ToolKind.MonitorBypass);
+        Start(ToolKind.TraceTracker);
         G.FastForward(5);
-        Start(ToolKind.Bruteforce, "guest");
+        Start(ToolKind.BruteCracker, "guest");
         G.FastForward(3);
         await Frames(6);
         await Shot("04_cracking");
         G.FastForward(4);
         G.Do(new LoginCommand("guest", "guest"));
-        Start(ToolKind.Copy, "welcome.txt");
+        Start(ToolKind.FileCopier, "welcome.txt");
         G.FastForward(0.5);
         await Frames(6);
         await Shot("05_copying");
@@ -118,10 +118,10 @@ public partial class DemoDriver : Node
             "host.polytechnic.records" });
         G.NotifyRouteChanged();
         G.Do(new ConnectCommand(G.PlannedRoute.ToArray()));
-        Start(ToolKind.Stealth);
-        Start(ToolKind.Trace);
+        Start(ToolKind.MonitorBypass);
+        Start(ToolKind.TraceTracker);
         G.FastForward(5);
-        Start(ToolKind.GuessLogin, "registrar");
+        Start(ToolKind.DictionaryCracker, "registrar");
         G.FastForward(26);
         await Frames(8);
         await Shot("07_trace");
@@ -147,9 +147,9 @@ public partial class DemoDriver : Node
         // TryGetValue keeps a missing mission entry a FAIL instead of an exception.
         Check("the first mission is done and the second is open",
             missions.TryGetValue("mission.first_light", out var firstStatus)
-            && firstStatus == MissionStatus.Done
+            && firstStatus == MissionStatus.Completed
             && missions.TryGetValue("mission.small_favours", out var secondStatus)
-            && secondStatus == MissionStatus.Open);
+            && secondStatus == MissionStatus.Active);
 
         // The text command line reaches the same things.
         Host.Desktop?.OpenWindow("term");
@@ -183,20 +183,20 @@ public partial class DemoDriver : Node
             var first = catalog.Tickets.First(t => t.Id == today[0].DefId);
             // Falls back to the first ticket when none of today's is multiple choice.
             var second = today.Select(t => catalog.Tickets.First(d => d.Id == t.DefId))
-                             .FirstOrDefault(d => d.Kind == TicketKind.MultipleChoice)
+                             .FirstOrDefault(d => d.Kind == TicketKind.Puzzle)
                          ?? first;
             // Option 0 is preselected only for a multiple-choice ticket; any other kind gets null.
-            Host.Room.WorkDesk.Select(second.Id, second.Kind == TicketKind.MultipleChoice ? 0 : null);
+            Host.Room.WorkDesk.Select(second.Id, second.Kind == TicketKind.Puzzle ? 0 : null);
             await Frames(8);
             await Shot("12_work_morning");
             // The careful approach sends the correct option for multiple choice and null
             // otherwise.
-            G.Do(new WorkTicketCommand(first.Id, Approach.ReviewedAgainstTheRules,
-                first.Kind == TicketKind.MultipleChoice ? first.CorrectOption : null));
+            G.Do(new WorkTicketCommand(first.Id, Approach.Careful,
+                first.Kind == TicketKind.Puzzle ? first.CorrectOption : null));
             // The rushed approach needs a second ticket and is skipped when only one came.
             if (today.Count > 1)
             {
-                G.Do(new WorkTicketCommand(today[1].DefId, Approach.GotItFirst));
+                G.Do(new WorkTicketCommand(today[1].DefId, Approach.Rush));
             }
 
             await Frames(8);

@@ -74,15 +74,15 @@ public partial class E2EDriver : Node
               OS.HasFeature("editor") ? !G.BuildInfo.IsRelease : G.BuildInfo.IsRelease);
 
         // A fixed seed keeps each run's world the same, so failures can be reproduced.
-        G.NewGame("Alex Kim", "nullroute", Difficulty.Normal, seed: 20351110);
+        G.NewGame("Alex Kim", "nullroute", Difficulty.Operator, seed: 20351110);
         await SitDown();
         Check("a new game starts at the rig with the first mission open",
               Host.Room is { Seated: true } &&
-              G.State.Story.Missions.GetValueOrDefault("mission.first_light") == MissionStatus.Available);
+              G.State.Story.Missions.GetValueOrDefault("mission.first_light") == MissionStatus.Active);
 
         // The loop also stops early once the simulation is gone or the game has ended, so the
         // closing checks then report the shortfall instead of the loop running on a dead game.
-        for (var night = 1; night <= Nights && G.Sim != null && G.State.Outcome == GameOutcome.Ongoing; night++)
+        for (var night = 1; night <= Nights && G.Sim != null && G.State.Outcome == GameOutcome.None; night++)
         {
             await LookAtEveryWindow();
 
@@ -105,7 +105,7 @@ public partial class E2EDriver : Node
 
             // The work desk is checked only on mornings of a game still running; otherwise the
             // night ended in a state with no workday.
-            if (G.State.Outcome == GameOutcome.Ongoing && G.State.Clock.Phase == Phase.Morning)
+            if (G.State.Outcome == GameOutcome.None && G.State.Clock.Phase == Phase.Day)
             {
                 Check($"day {G.State.Clock.Day}: the work desk is up", Host.Room.WorkDesk.Visible);
                 Host.Room.WorkDesk.ShowChat();
@@ -130,7 +130,7 @@ public partial class E2EDriver : Node
         }
 
         var state = G.State;
-        Check("the run was not ended by a raid", state.Outcome == GameOutcome.Ongoing);
+        Check("the run was not ended by a raid", state.Outcome == GameOutcome.None);
         Check("still employed", state.DayJob.Employed);
         // The clock starts on day 1 and each played night moves it on by one day, so ten nights
         // end on day 11.
@@ -156,7 +156,7 @@ public partial class E2EDriver : Node
     async Task SitDown()
     {
         await Frames(10);
-        Host.Room.SitDown(auto: true);
+        Host.Room.SitDown(instantly: true);
         await Frames(4);
         _bot?.Dispose();
         // The bot is rebuilt after every sit-down because loading a save replaces G.Sim, and a bot
@@ -247,7 +247,7 @@ public partial class E2EDriver : Node
         var size = Balance.QpuSizes[0];
         // Renting is skipped, and retried on a later night, until the player can pay for the
         // smallest size.
-        if (G.State.Player.CleanCredits < G.Sim.Catalog.QpuPrice(size)) return;
+        if (G.State.Player.CleanCredits < GameQueries.QpuPrice(G.Sim.Catalog, size)) return;
 
         var desktop = Host.Desktop;
         _rentedQubits = G.Do(new RentQpuCommand(size)).Ok;
@@ -255,7 +255,7 @@ public partial class E2EDriver : Node
         desktop.OpenWindow("market");
         await Frames(2);
         Check("a quantum computer can be rented for the night",
-              _rentedQubits && G.State.Qubits(G.Sim.Catalog) == size);
+              _rentedQubits && GameQueries.Qubits(G.State, G.Sim.Catalog) == size);
         desktop.CloseWindow("market");
 
         // A couple of qubit commands in the terminal, so the run touches the qubits as well.

@@ -65,7 +65,7 @@ public partial class GameMenu : CanvasLayer
 	{
 		// Opening is refused without a running simulation or once the run has an outcome other
 		// than AtWork, so the menu never pauses a finished game.
-		if (G.Sim == null || G.State.Outcome != GameOutcome.AtWork) return;
+		if (G.Sim == null || G.State.Outcome != GameOutcome.None) return;
 		_page = page;
 		_notice = null;
 		_reportWritten = null;

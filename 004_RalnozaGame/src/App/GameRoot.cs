@@ -1,12 +1,11 @@
 using Godot;
-using Ralnoza.Ai;
+using FileAccess = Godot.FileAccess;
 using Ralnoza.Core;
 using Ralnoza.Core.Loc;
 using Ralnoza.Core.Recording;
 using Ralnoza.Core.Persistence;
 using Ralnoza.Core.Settings;
 using Ralnoza.Content;
-using Ralnoza.Core.Time;
 using Ralnoza.Scripting;
 
 namespace Ralnoza.Game.App;
@@ -94,7 +93,7 @@ public partial class GameRoot : Node
         // Headless never composes a radio show: the whole weights+adapter+PCM
         // download is about two gigabytes that nothing on that end can use.
         // Shots keep theirs: the radio screen reads the shared show.
-        if (DisplayServer.GetName() != "headless") Ai.DetectAsync();
+        if (DisplayServer.GetName() != "headless") _ = Ai.DetectAsync();
     }
 
     public override void _ExitTree()
@@ -251,7 +250,7 @@ public partial class GameRoot : Node
 
     public void NotifyRouteChanged() => RouteChanged?.Invoke();
 
-    public void NewGame(string civilianName, string handle, Difficulty difficulty = Difficulty.Standard, ulong? seed = null)
+    public void NewGame(string civilianName, string handle, Difficulty difficulty = Difficulty.Operator, ulong? seed = null)
     {
         // Without a given seed, the clock in seconds is mixed with a random 32-bit value so two
         // runs started in the same second still differ.
@@ -360,8 +359,9 @@ public partial class GameRoot : Node
 
     private void OnSimEvent(IGameEvent e)
     {
-        // The run continues once the credits have been seen (`Victory` below the end of the story).
-        if (e is PhaseChanged { Phase: Phase.GameOver } or GameEnded)
+        // Only the run's end stops the scripts: the run continues once the credits have been seen
+        // (`Victory` below the end of the story).
+        if (e is GameEnded)
             Scripts?.StopAll();
         GameEvent?.Invoke(e);
     }

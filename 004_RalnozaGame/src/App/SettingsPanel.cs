@@ -71,7 +71,7 @@ public partial class SettingsPanel : VBoxContainer
 
     private static Button Choice(string text, bool selected, Action onPressed)
     {
-        var button = Ui.Btn(text, onPressed, selected ? ButtonKind.Primary : ButtonKind.Neutral);
+        var button = Ui.Btn(text, onPressed, selected ? ButtonKind.Primary : ButtonKind.Normal);
         button.CustomMinimumSize = new Vector2(120f, 0f);
         return button;
     }

@@ -22,7 +22,7 @@ public partial class TitleScreen : Control
     /// </summary>
     private static string _name = "";
     private static string _handle = "";
-    private static Difficulty _difficulty = Difficulty.Veteran;
+    private static Difficulty _difficulty = Difficulty.Operator;
 
     private enum Mode { Start, Load, Settings }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using Ralnoza.Core.Persistence;
 
 namespace Ralnoza.Game.App;

@@ -165,7 +165,7 @@ public partial class AudioDirector : Node
                 break;
             // Only an intentional close has a cue; connections closed for any other reason make no
             // sound here.
-            case ConnectionClosed { Reason: CloseReason.Intentional }:
+            case ConnectionClosed { Reason: CloseReason.Player }:
                 Play("sfx.net.disconnect", -4f);
                 break;
             case LoginSucceeded:
@@ -314,9 +314,9 @@ public partial class AudioDirector : Node
         // Outside an ongoing game, running, night and day are all false, so rain and the night
         // music bed play, all other layers go to Silent, and the trace state resets to an inactive
         // default.
-        var running = sim != null && sim.State.Outcome == GameOutcome.Ongoing;
-        var night = running && sim!.State.Clock.Phase == Phase.LateNight;
-        var day = running && sim!.State.Clock.Phase == Phase.Morning;
+        var running = sim != null && sim.State.Outcome == GameOutcome.None;
+        var night = running && sim!.State.Clock.Phase == Phase.Night;
+        var day = running && sim!.State.Clock.Phase == Phase.Day;
 
         // Soundscape: always declared; a missing asset simply stays silent.
         SetLoop("amb.rain.window", BusAmbience, day ? Silent : -16f);
@@ -338,21 +338,21 @@ public partial class AudioDirector : Node
             foreach (var job in sim!.State.RunningTools)
             {
                 // Only jobs in the Running state count toward tool loops and the fan choice.
-                if (job.State != ToolRunState.Running)
+                if (job.State != ToolRunState.Working)
                     continue;
                 running_any = true;
                 switch (sim.Catalog.Tools[job.ToolId].Kind)
                 {
-                    case ToolKind.Bruteforce or ToolKind.Dictionary or ToolKind.HashCrack:
+                    case ToolKind.BruteCracker or ToolKind.DictionaryCracker or ToolKind.QuantumCracker:
                         cracking = true;
                         break;
-                    case ToolKind.FileCopy or ToolKind.UploadExfil:
+                    case ToolKind.FileCopier or ToolKind.FileUploader:
                         copying = true;
                         break;
                     case ToolKind.Scanner:
                         scanning = true;
                         break;
-                    case ToolKind.Decrypt:
+                    case ToolKind.Decrypter:
                         decrypting = true;
                         break;
                 }

@@ -146,7 +146,7 @@ public static class Ui
     }
 
     /// <summary>An angular condensed heading for structure: rank, section names, event names.</summary>
-    public static Label Heading(string text, int size = 18, Color? color = null)
+    public static Label Heading(string text = "", int size = 18, Color? color = null)
     {
         // Upper-cased with the invariant culture, so the heading's casing does not depend on the
         // machine's locale.

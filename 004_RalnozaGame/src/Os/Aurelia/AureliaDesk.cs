@@ -281,7 +281,7 @@ public partial class AureliaDesk : Control
         paddedBody.AddChild(main);
         body.AddChild(paddedBody);
 
-        var unread = state.Mail.Count(m => m.Box == MailBox.Inbox && !m.Read);
+        var unread = state.Mail.Count(m => m.Box == MailBox.Work && !m.Read);
         var nav = Ui.Col(10);
         nav.CustomMinimumSize = new Vector2(420, 0);
 
@@ -404,7 +404,7 @@ public partial class AureliaDesk : Control
         }
         else
         {
-            if (def.Kind == TicketKind.Choice)
+            if (def.Kind == TicketKind.Puzzle)
             {
                 detail.AddChild(Text(G.T("desk.pick_answer"), 18, Muted));
                 for (var option = 0; option < def.Options; option++)
@@ -433,12 +433,12 @@ public partial class AureliaDesk : Control
             // Careful work needs enough focus for its scaled cost and, on choice tickets, a picked
             // option. For example, with 10 focus per difficulty a difficulty-3 ticket costs 30 and
             // stays disabled at 29 focus.
-            careful.Disabled = job.Focus < cost || (def.Kind == TicketKind.Choice && _answer == null);
-            var rush = Action(G.T("desk.rush", ("cost", balance.FocusRush)), () => Work(def.Id, Approach.Rushed),
+            careful.Disabled = job.Focus < cost || (def.Kind == TicketKind.Puzzle && _answer == null);
+            var rush = Action(G.T("desk.rush", ("cost", balance.FocusRush)), () => Work(def.Id, Approach.Rush),
                 tooltip: G.T("desk.rush_hint"));
             rush.Disabled = job.Focus < balance.FocusRush;
             var delegated = Action(G.T("desk.delegate", ("cost", balance.FocusDelegate)),
-                () => Work(def.Id, Approach.Delegated), tooltip: G.T("desk.delegate_hint"));
+                () => Work(def.Id, Approach.Delegate), tooltip: G.T("desk.delegate_hint"));
             delegated.Disabled = job.Focus < balance.FocusDelegate;
             detail.AddChild(Ui.Row(10, careful, rush, delegated));
         }
@@ -459,7 +459,7 @@ public partial class AureliaDesk : Control
     {
         // Newest mail first, assuming mail is stored oldest first. The list is materialised
         // because it is read twice: once for the rows and once to find the open message.
-        var messages = G.State.Mail.Where(m => m.Box == MailBox.Inbox).Reverse().ToList();
+        var messages = G.State.Mail.Where(m => m.Box == MailBox.Work).Reverse().ToList();
         if (messages.Count == 0)
         {
             left.AddChild(Text(G.T("desk.no_mail"), 17, Muted));
@@ -511,7 +511,7 @@ public partial class AureliaDesk : Control
         left.AddChild(Card(Ui.Col(6,
             Text(G.T("desk.team"), 18, Ink, bold: true),
             Text(G.T("desk.team." + mood.ToString().ToLowerInvariant()), 15,
-                mood == TeamMood.Strained ? Bad : mood == TeamMood.Warm ? Good : Muted, wrap: true)),
+                mood == TeamMood.Talking ? Bad : mood == TeamMood.Covering ? Good : Muted, wrap: true)),
             margin: 12));
         // Only coworkers inside the team are listed. Others may still author chats, and their
         // names show up in the thread header.

@@ -41,7 +41,7 @@ public partial class BoardApp : NoxWindow
 
         // Sections are added in this fixed order, Active first; a state with no contracts adds no
         // heading.
-        Section(list, "ui.board.active", ContractState.Active);
+        Section(list, "ui.board.active", ContractState.Accepted);
         Section(list, "ui.board.offered", ContractState.Offered);
         Section(list, "ui.board.failed", ContractState.Failed);
         Section(list, "ui.board.done", ContractState.Completed);
@@ -146,7 +146,7 @@ public partial class BoardApp : NoxWindow
                 accept.Disabled = blocked;
                 status.AddChild(accept);
                 break;
-            case ContractState.Active:
+            case ContractState.Accepted:
                 status.AddChild(Ui.Btn(G.T("ui.board.route"), () =>
                     {
                         // Ignored while a connection is open, so a live route is never changed
@@ -169,7 +169,7 @@ public partial class BoardApp : NoxWindow
         }
         body.AddChild(status);
 
-        var border = contract.State == ContractState.Active ? Palette.Alpha(Palette.Cyan, .5f)
+        var border = contract.State == ContractState.Accepted ? Palette.Alpha(Palette.Cyan, .5f)
             : contract.State == ContractState.Failed ? Palette.Alpha(Palette.Danger, .4f) : Palette.Line;
 
         return Ui.Card(body, border);

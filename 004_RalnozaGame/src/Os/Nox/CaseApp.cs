@@ -84,7 +84,7 @@ namespace Ralnoza.Game.Os.Nox
             {
                 // Only Challengeable entries are drawn as danger; every other verdict gets Ok
                 // colour and a plain border.
-                bool danger = n.Verdict == ExposureVerdict.Challengeable;
+                bool danger = n.Verdict == ExposureVerdict.WillOpenCase;
                 Label host = Ui.Text(HostName(n.TargetHostId), 16, Colors.White);
                 host.AddThemeFontOverride("font", Ui.DisplayBold);
                 col.AddChild(Ui.Card(Ui.Col(6,
@@ -115,9 +115,9 @@ namespace Ralnoza.Game.Os.Nox
                 TrailHop h = trail[i];
                 (string mark, Color ink) = h.Link switch
                 {
-                    TrailLink.Entry  => ("●", Palette.Danger),   // logged attempt
-                    TrailLink.Lead   => ("◌", Palette.Warn),     // inferred gap
-                    TrailLink.Unmapped => ("◌", Palette.Dim),    // far side unknown
+                    TrailLink.Intact  => ("●", Palette.Danger),   // logged attempt
+                    TrailLink.Gap   => ("◌", Palette.Warn),     // inferred gap
+                    TrailLink.GapExamined => ("◌", Palette.Dim),    // far side unknown
                     _                => ("✕", Palette.Ok),       // left nothing
                 };
                 HBoxContainer chip = Ui.Row(6,

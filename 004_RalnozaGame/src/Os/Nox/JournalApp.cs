@@ -36,7 +36,7 @@ public partial class JournalApp : NoxWindow
                 Ui.Row(8, title, Ui.Spacer(), Ui.Text(G.T("story.act." + m.Act), 12, Palette.Violet)),
                 Ui.Wrapped(G.T(m.Id + ".goal"), 13)), Palette.Alpha(Palette.Cyan, 0.5f)));
         }
-        var done = all.Where(m => S.Story.Missions[m.Id] == MissionStatus.Done).ToList();
+        var done = all.Where(m => S.Story.Missions[m.Id] == MissionStatus.Completed).ToList();
         if (done.Count > 0) col.AddChild(Ui.Heading(G.T("ui.journal.done"), 15, Palette.Dim));
         // Completed missions are walked in reverse, so the highest-numbered one comes first, right
         // under its heading.

@@ -20,7 +20,7 @@ public partial class MailApp : NoxWindow
     protected override void Rebuild()
     {
         Ui.Clear(Body);
-        var inbox = S.Mail.Where(m => m.Box == MailBox.Inbox).ToList();
+        var inbox = S.Mail.Where(m => m.Box == MailBox.Lattice).ToList();
         if (inbox.Count == 0) { Body.AddChild(Ui.Text(G.T("ui.mail.empty"), 14, Palette.Dim)); return; }
         var (list, col) = Ui.ScrollList(4);
         list.CustomMinimumSize = new Vector2(300, 0);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using Ralnoza.Core;
 using Ralnoza.Core.Net;
 using Ralnoza.Core.Systems;
@@ -211,7 +212,7 @@ public partial class MapView : Control
             Vector2 pos = Project(host.Latitude, host.Longitude);
             bool onRoute = route.Contains(host.Id);
             bool isEndpoint = route.Count > 0 && route[^1] == host.Id;
-            Color color = host.Kind == HostKind.Corporate ? Palette.Cyan : Palette.Violet;
+            Color color = host.Kind == HostKind.Internal ? Palette.Cyan : Palette.Violet;
 
             // Slow pulse so the map feels alive without drawing attention.
             float pulse = 0.5f + 0.5f * (float)Math.Sin(_time * 2.0 + pos.X * 0.05);

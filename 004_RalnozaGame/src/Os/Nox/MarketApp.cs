@@ -94,8 +94,8 @@ public partial class MarketApp : NoxWindow
         int own = GameQueries.OwnQubits(S, c), have = GameQueries.RentedQubits(S);
         int top = System.Math.Max(own, have);
         // The access section shows only when the player already has qubits of their own or rented,
-        // or owns a tool of the QpuRent or QpuCloud kind.
-        if (top == 0 && !S.Rig.Software.Any(id => c.Tools.TryGetValue(id, out var t) && t.Kind is ToolKind.QpuRent or ToolKind.QpuCloud))
+        // or owns a tool that submits jobs to a QPU (a key breaker or quantum cracker).
+        if (top == 0 && !S.Rig.Software.Any(id => c.Tools.TryGetValue(id, out var t) && t.Kind is ToolKind.KeyBreaker or ToolKind.QuantumCracker))
             return;                                            // without the means to submit, no point in the trade
         list.AddChild(new HSeparator());
         list.AddChild(Ui.Heading(G.T("ui.market.qpu"), 15));

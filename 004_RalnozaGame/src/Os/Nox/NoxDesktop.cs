@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Ralnoza.Core;
-using Ralnoza.Core.Buildings;
 using Ralnoza.Core.Contracts;
 using Ralnoza.Core.Loc;
 using Ralnoza.Core.Mail;
@@ -136,7 +135,7 @@ public partial class NoxDesktop : Control {
     public void DismissReport() {
         // After a game over the modal stays up, so the game-over screen cannot be dismissed like a
         // day report.
-        if (G.State.Outcome == GameOutcome.Playing) _modal.Visible = false;
+        if (G.State.Outcome == GameOutcome.None) _modal.Visible = false;
     }
 
     private void AddWindow(string id, NoxWindow window, Vector2 position, bool visible) {
@@ -182,10 +181,10 @@ public partial class NoxDesktop : Control {
         col.AddChild(Ui.Spacer());
         // Two doors out of the apartment, and the game can be continued from any of them.
         col.AddChild(Ui.Btn(G.T("ui.dock.menu"), () => GameMenu.Instance?.Open("game"), kind: ButtonKind.Ghost,
-            tooltipKey: G.T("ui.dock.menu.hint")));
+            tooltip: G.T("ui.dock.menu.hint")));
         // Saves before closing so leaving from the dock keeps the current progress.
         col.AddChild(Ui.Btn(G.T("ui.dock.exit"), () => { G.Save(); G.CloseGame(); }, kind: ButtonKind.Ghost,
-            tooltipKey: G.T("ui.dock.exit.hint")));
+            tooltip: G.T("ui.dock.exit.hint")));
         panel.AddChild(col);
         AddChild(panel);
     }
@@ -229,8 +228,8 @@ public partial class NoxDesktop : Control {
             heatLabel, _heat, _heatValue,
             fatigueLabel, _fatigue,
             Ui.Btn(G.T("ui.top.stand"), () => StandUpRequested?.Invoke(), kind: ButtonKind.Ghost,
-                tooltipKey: G.T("ui.top.stand_hint")),
-            Ui.Btn(G.T("ui.top.sleep"), () => G.Do(new EndPhaseCommand()), tooltipKey: G.T("ui.top.sleep_hint"))));
+                tooltip: G.T("ui.top.stand_hint")),
+            Ui.Btn(G.T("ui.top.sleep"), () => G.Do(new EndPhaseCommand()), tooltip: G.T("ui.top.sleep_hint"))));
         AddChild(panel);
     }
 
@@ -274,7 +273,7 @@ public partial class NoxDesktop : Control {
         _fatigue.Value = s.Player.Fatigue / 100;
 
         // Only unread mail in the inbox counts toward the badge; work mail never raises it.
-        int unread = s.Mail.Count(m => !m.Read && m.Box == MailBox.Inbox);
+        int unread = s.Mail.Count(m => !m.Read && m.Box == MailBox.Lattice);
         _mailButton.Text = unread == 0 ? G.T("ui.dock.mail") : $"{G.T("ui.dock.mail")} ({unread})";
         _mailButton.AddThemeColorOverride("font_color", unread == 0 ? Palette.Text : Palette.Cyan);
 
@@ -288,7 +287,7 @@ public partial class NoxDesktop : Control {
         if (alarm) {
             // Tools is indexed directly, so every running tool's id must exist in the catalog or
             // this throws each frame.
-            bool readout = s.RunningTools.Any(t => G.Sim.Catalog.Tools[t.ToolId].Kind == ToolKind.TerminalReadout);
+            bool readout = s.RunningTools.Any(t => G.Sim.Catalog.Tools[t.ToolId].Kind == ToolKind.TraceTracker);
             _traceBar.Visible = readout;
             _traceBar.Value = progress.Fraction;
             // Deliberately calm: this is late information, not an emergency.
@@ -311,7 +310,7 @@ public partial class NoxDesktop : Control {
     }
 
     private void OnEventBatch(IReadOnlyList<IGameEvent> batch) {
-        if (G.State.Outcome != GameOutcome.Playing) {
+        if (G.State.Outcome != GameOutcome.None) {
             // Idempotent: between busts and the main menu, state can keep changing (a fine being
             // paid), and every one of those notifications replays this — we don't want the screen
             // torn down and rebuilt on each of them.
@@ -331,7 +330,7 @@ public partial class NoxDesktop : Control {
                 G.Do(new EndPhaseCommand());
                 // The first EndPhaseCommand can end the game, and issuing another command after a
                 // bust would act on a finished state.
-                if (G.State.Outcome == GameOutcome.Playing) G.Do(new EndPhaseCommand());
+                if (G.State.Outcome == GameOutcome.None) G.Do(new EndPhaseCommand());
             }
         } else {
             // Batches between the Day switch and the Night switch join the report in arrival
@@ -388,7 +387,7 @@ public partial class NoxDesktop : Control {
         // Mail is summarised as a headline only — the full texts wait in the inbox, and one
         // correspondent writes in the day's voice so that this column would steal it.
         var opened = _report.OfType<MailReceived>().Select(m => G.State.Mail.FirstOrDefault(x => x.Id == m.MailId)).OfType<MailMessage>().ToList();
-        if (opened.Any(m => m.Box == MailBox.Inbox)) lines.AddChild(Ui.Wrapped("›  " + G.T("report.mail"), 14, Palette.Cyan));
+        if (opened.Any(m => m.Box == MailBox.Lattice)) lines.AddChild(Ui.Wrapped("›  " + G.T("report.mail"), 14, Palette.Cyan));
         if (opened.Any(m => m.Box == MailBox.Work)) lines.AddChild(Ui.Wrapped("›  " + G.T("report.work_mail"), 14, Palette.Dim));
         // An empty day still gets a line so the report is never blank.
         if (lines.GetChildCount() == 0) lines.AddChild(Ui.Wrapped(G.T("report.nothing"), 14, Palette.Dim));

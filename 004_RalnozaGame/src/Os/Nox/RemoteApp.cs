@@ -103,16 +103,16 @@ public partial class RemoteApp : NoxWindow
         if (!scanned)
         {
             // No argument is passed, so only a scan started without one counts here.
-            var run = Running(ToolKind.Scan);
+            var run = Running(ToolKind.Scanner);
             var row = Ui.Row(8, Ui.Expand(Ui.Wrapped(G.T("ui.remote.unscanned"), 13, Palette.Dim)));
-            row.AddChild(run != null ? BarFor(run, 120) : Ui.Btn(G.T("ui.remote.scan"), () => StartBest(ToolKind.Scan), ButtonKind.Primary));
+            row.AddChild(run != null ? BarFor(run, 120) : Ui.Btn(G.T("ui.remote.scan"), () => StartBest(ToolKind.Scanner), ButtonKind.Primary));
             card.AddChild(row);
             return Ui.Card(card);
         }
 
-        card.AddChild(LayerRow("ui.layer.monitor", "ui.layer.monitor.hint", host.MonitorLevel, ToolKind.Spoof));
-        card.AddChild(LayerRow("ui.layer.proxy", "ui.layer.proxy.hint", host.ProxyLevel, ToolKind.Cloak));
-        card.AddChild(LayerRow("ui.layer.firewall", "ui.layer.firewall.hint", host.FirewallLevel, ToolKind.Pierce));
+        card.AddChild(LayerRow("ui.layer.monitor", "ui.layer.monitor.hint", host.MonitorLevel, ToolKind.MonitorBypass));
+        card.AddChild(LayerRow("ui.layer.proxy", "ui.layer.proxy.hint", host.ProxyLevel, ToolKind.ProxyBypass));
+        card.AddChild(LayerRow("ui.layer.firewall", "ui.layer.firewall.hint", host.FirewallLevel, ToolKind.FirewallBypass));
         // The link row comes before the key row, matching the order of the layers.
         if (host.QkdLocked) card.AddChild(LinkRow(host));
         if (host.KeyQubits > 0) card.AddChild(KeyRow(host));
@@ -131,12 +131,12 @@ public partial class RemoteApp : NoxWindow
         // countdown with the collapse action.
         if (GameQueries.LinkShut(S, catalog, host))
         {
-            var run = Running(ToolKind.Bell);
+            var run = Running(ToolKind.Entangler);
             var row = Ui.Row(10, Ui.Expand(Ui.Wrapped(G.T(run == null ? "ui.remote.qkd" : "ui.remote.entangling"),
                 13, run == null ? Palette.Danger : Palette.Warn)));
             if (run != null) row.AddChild(BarFor(run, 140));
-            else if (Owns(ToolKind.Bell)) row.AddChild(
-                Ui.Btn(G.T("ui.remote.entangle"), () => StartBest(ToolKind.Bell), ButtonKind.Primary, tooltip: G.T("ui.remote.entangle.hint")));
+            else if (Owns(ToolKind.Entangler)) row.AddChild(
+                Ui.Btn(G.T("ui.remote.entangle"), () => StartBest(ToolKind.Entangler), ButtonKind.Primary, tooltip: G.T("ui.remote.entangle.hint")));
             return row;
         }
         // Remembered so Tick can keep the countdown live without rebuilding the card.
@@ -168,9 +168,9 @@ public partial class RemoteApp : NoxWindow
         if (!GameQueries.KeyStands(S, host))
             return Ui.Wrapped(G.T("ui.remote.key_broken", ("qubits", host.KeyQubits)), 13, Palette.Ok);
         var row = Ui.Row(10, Ui.Expand(Ui.Wrapped(G.T("ui.remote.key", ("qubits", host.KeyQubits)), 13, Palette.Warn)));
-        var run = Running(ToolKind.Shor);
+        var run = Running(ToolKind.KeyBreaker);
         if (run != null) row.AddChild(BarFor(run, 140));
-        else row.AddChild(Ui.Btn(G.T("ui.remote.shor"), () => StartBest(ToolKind.Shor), ButtonKind.Primary,
+        else row.AddChild(Ui.Btn(G.T("ui.remote.shor"), () => StartBest(ToolKind.KeyBreaker), ButtonKind.Primary,
             tooltip: G.T("ui.remote.shor.hint", ("qubits", host.KeyQubits))));
         return row;
     }
@@ -195,7 +195,7 @@ public partial class RemoteApp : NoxWindow
         var run = S.RunningTools.FirstOrDefault(t =>
             G.Sim.Catalog.Tools[t.ToolId].Kind == bypass);
         // A finished run stays in the list and marks the layer as bypassed.
-        if (run != null && run.State == ToolRunState.Done)
+        if (run != null && run.State == ToolRunState.Holding)
         {
             row.AddChild(Ui.Text(G.T("ui.layer.bypassed"), 13, Palette.Ok));
         }
@@ -246,7 +246,7 @@ public partial class RemoteApp : NoxWindow
                 // Only password attacks aimed at this account name count.
                 var attacking = S.RunningTools.FirstOrDefault(t =>
                     t.Arg == account.Name && G.Sim.Catalog.Tools[t.ToolId].Kind is
-                        ToolKind.Dictionary or ToolKind.BruteForce or ToolKind.Grover);
+                        ToolKind.DictionaryCracker or ToolKind.BruteCracker or ToolKind.QuantumCracker);
                 if (loggedInAs == account.Name)
                     row.AddChild(Ui.Text("●", 14, Palette.Ok));
                 else if (credential != null)
@@ -265,14 +265,14 @@ public partial class RemoteApp : NoxWindow
                 else
                 {
                     var name = account.Name;
-                    row.AddChild(Ui.Btn(G.T("ui.remote.dictionary"), () => StartBest(ToolKind.Dictionary, name),
+                    row.AddChild(Ui.Btn(G.T("ui.remote.dictionary"), () => StartBest(ToolKind.DictionaryCracker, name),
                         tooltip: G.T("ui.remote.dictionary.hint")));
-                    row.AddChild(Ui.Btn(G.T("ui.remote.brute"), () => StartBest(ToolKind.BruteForce, name),
+                    row.AddChild(Ui.Btn(G.T("ui.remote.brute"), () => StartBest(ToolKind.BruteCracker, name),
                         tooltip: G.T("ui.remote.brute.hint")));
                     // Grover is offered only when owned; dictionary and brute force always show.
                     if (S.Rig.Software.Any(id => G.Sim.Catalog.Tools.TryGetValue(id, out var tool)
-                                                 && tool.Kind == ToolKind.Grover))
-                        row.AddChild(Ui.Btn(G.T("ui.remote.grover"), () => StartBest(ToolKind.Grover, name),
+                                                 && tool.Kind == ToolKind.QuantumCracker))
+                        row.AddChild(Ui.Btn(G.T("ui.remote.grover"), () => StartBest(ToolKind.QuantumCracker, name),
                             tooltip: G.T("ui.remote.grover.hint")));
                 }
                 card.AddChild(row);
@@ -305,8 +305,8 @@ public partial class RemoteApp : NoxWindow
             var row = Ui.Row(8, nameLabel, Ui.Text(G.T("ui.megabytes", ("n", file.SizeMb)), 12, Palette.Dim));
             if (file.EncryptionLevel > 0)
                 row.AddChild(Ui.Text(G.T("ui.encrypted", ("n", file.EncryptionLevel)), 11, Palette.Warn));
-            var copying = Running(ToolKind.Thief, file.Name);
-            var deleting = Running(ToolKind.Wiper, file.Name);
+            var copying = Running(ToolKind.FileCopier, file.Name);
+            var deleting = Running(ToolKind.FileDeleter, file.Name);
             // A file shows one bar even if both tools run on it; the copy takes precedence.
             if (copying != null || deleting != null)
             {
@@ -315,8 +315,8 @@ public partial class RemoteApp : NoxWindow
             else
             {
                 var name = file.Name;
-                row.AddChild(Ui.Btn(G.T("ui.remote.copy"), () => StartBest(ToolKind.Thief, name)));
-                row.AddChild(Ui.Btn(G.T("ui.remote.delete"), () => StartBest(ToolKind.Wiper, name), ButtonKind.Danger));
+                row.AddChild(Ui.Btn(G.T("ui.remote.copy"), () => StartBest(ToolKind.FileCopier, name)));
+                row.AddChild(Ui.Btn(G.T("ui.remote.delete"), () => StartBest(ToolKind.FileDeleter, name), ButtonKind.Danger));
             }
             card.AddChild(row);
         }
@@ -331,12 +331,12 @@ public partial class RemoteApp : NoxWindow
             var nameLabel = Ui.Expand(Ui.Text(file.Name, 13));
             nameLabel.ClipText = true;
             var row = Ui.Row(8, nameLabel, Ui.Text(G.T("ui.megabytes", ("n", file.SizeMb)), 12, Palette.Dim));
-            var running = Running(ToolKind.Beam, file.Name);
+            var running = Running(ToolKind.FileUploader, file.Name);
             if (running != null) row.AddChild(BarFor(running));
             else
             {
                 var name = file.Name;
-                row.AddChild(Ui.Btn(G.T("ui.remote.upload_action"), () => StartBest(ToolKind.Beam, name)));
+                row.AddChild(Ui.Btn(G.T("ui.remote.upload_action"), () => StartBest(ToolKind.FileUploader, name)));
             }
             card.AddChild(row);
         }
@@ -398,12 +398,12 @@ public partial class RemoteApp : NoxWindow
             row.GetChild<Label>(2).ClipText = true;
             // Redact runs are matched by the log id as a string, the same form used when starting
             // them.
-            var cleaning = Running(ToolKind.Redact, entry.Id.ToString());
+            var cleaning = Running(ToolKind.LogDeleter, entry.Id.ToString());
             if (cleaning != null) row.AddChild(BarFor(cleaning, 100));
             else if (!entry.Gap)
             {
                 var logId = entry.Id.ToString();
-                row.AddChild(Ui.Btn(G.T("ui.remote.scrub"), () => StartBest(ToolKind.Redact, logId)));
+                row.AddChild(Ui.Btn(G.T("ui.remote.scrub"), () => StartBest(ToolKind.LogDeleter, logId)));
             }
             card.AddChild(row);
         }

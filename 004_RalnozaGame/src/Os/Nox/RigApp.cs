@@ -60,7 +60,7 @@ public partial class RigApp : NoxWindow
         AddStat(grid, "ui.rig.throttle", $"{stats.Throttle * 100:0} %", stats.Throttle < 1 ? Palette.Danger : Palette.Ok);
         // The qubit line appears once any one quantum part is installed. If the count is still
         // zero, the rig lacks a complete set, and the line warns instead of showing a number.
-        if (S.Rig.Installed.Keys.Any(slot => slot is Ralnoza.Core.Rig.RigSlot.QpuDie or Ralnoza.Core.Rig.RigSlot.Cryostat or Ralnoza.Core.Rig.RigSlot.MicrowaveControl))
+        if (S.Rig.Installed.Keys.Any(slot => slot is Ralnoza.Core.Rig.RigSlot.Qpu or Ralnoza.Core.Rig.RigSlot.QpuFridge or Ralnoza.Core.Rig.RigSlot.QpuControl))
         {
             var qubits = GameQueries.OwnQubits(S, catalog);
             AddStat(grid, "ui.rig.qubits",
@@ -117,7 +117,7 @@ public partial class RigApp : NoxWindow
             // A file counts as being decrypted when a running tool of kind Crack has the file's
             // name as its argument. The progress bar then replaces the decrypt and read buttons,
             // so one file never offers two actions at once.
-            var crack = S.RunningTools.FirstOrDefault(t => t.Arg == file.Name && catalog.Tools[t.ToolId].Kind == ToolKind.Crack);
+            var crack = S.RunningTools.FirstOrDefault(t => t.Arg == file.Name && catalog.Tools[t.ToolId].Kind == ToolKind.Decrypter);
             if (crack is not null)
             {
                 var bar = Ui.Bar(Palette.Cyan, 10, 140);
@@ -131,7 +131,7 @@ public partial class RigApp : NoxWindow
             else if (file.EncryptionLevel > 0)
             {
                 row.AddChild(Ui.Text(G.T("ui.encrypted", ("n", file.EncryptionLevel)), 11, Palette.Warn));
-                var crackers = ToolLibrary.BestOwned(S.Rig, catalog, ToolKind.Crack);
+                var crackers = ToolLibrary.BestOwned(S.Rig, catalog, ToolKind.Decrypter);
                 // The button is always built, even when it is then disabled. With no cracker the
                 // command gets an empty tool id, so it can only be pressed once a cracker exists.
                 var btn = Ui.Btn(G.T("ui.rig.decrypt"), () => G.Do(new StartToolCommand(crackers?.Id ?? "", fileName)));
@@ -177,9 +177,9 @@ public partial class RigApp : NoxWindow
             Ralnoza.Core.Rig.RigSlot.Storage => game.T("ui.part.storage", ("n", part.StorageGb)),
             Ralnoza.Core.Rig.RigSlot.Network => game.T("ui.part.network", ("mbps", part.BandwidthMbps.ToString("0")), ("relays", part.MaxRelays)),
             Ralnoza.Core.Rig.RigSlot.Cooling => game.T("ui.part.cooling", ("n", part.Cooling.ToString("0"))),
-            Ralnoza.Core.Rig.RigSlot.QpuDie => game.T("ui.part.qpu", ("n", part.Qubits)),
-            Ralnoza.Core.Rig.RigSlot.Cryostat => game.T("ui.part.qpufridge"),
-            Ralnoza.Core.Rig.RigSlot.MicrowaveControl => game.T("ui.part.qpucontrol"),
+            Ralnoza.Core.Rig.RigSlot.Qpu => game.T("ui.part.qpu", ("n", part.Qubits)),
+            Ralnoza.Core.Rig.RigSlot.QpuFridge => game.T("ui.part.qpufridge"),
+            Ralnoza.Core.Rig.RigSlot.QpuControl => game.T("ui.part.qpucontrol"),
             _ => ""
         };
     }

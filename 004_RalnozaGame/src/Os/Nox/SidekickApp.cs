@@ -7,7 +7,6 @@ using Ralnoza.Ai.Sidekick;
 using Ralnoza.Core;
 using Ralnoza.Core.Tools;
 using Ralnoza.Game.App;
-using Ralnoza.Game.Ui;
 
 /// <summary>MOTE, if the player owns him (sidekick:mote|mara — a tool, chapter 10).
 /// He advises and proposes with one-click execution for real devices; without an

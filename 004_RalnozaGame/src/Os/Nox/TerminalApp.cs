@@ -23,10 +23,10 @@ public partial class TerminalApp : NoxWindow
 
     public static Color ToneColor(Tone tone) => tone switch
     {
-        Tone.Narrative => Palette.Cyan,
-        Tone.Positive => Palette.Ok,
+        Tone.Info => Palette.Cyan,
+        Tone.Good => Palette.Ok,
         Tone.Warning => Palette.Warn,
-        Tone.Alert => Palette.Danger,
+        Tone.Bad => Palette.Danger,
         _ => Palette.Text,
     };
 

@@ -53,12 +53,12 @@ public partial class ToolsApp : NoxWindow
             // The run id is copied to a local so the stop button captures this run's id.
             long runId = t.Id;
             var row = Ui.Row(8, name);
-            if (t.State == ToolRunState.WaitingOnOperator)
+            if (t.State == ToolRunState.Holding)
                 row.AddChild(Ui.Text(G.T("ui.tools.holding"), 11, Palette.Ok));
             row.AddChild(Ui.Btn("■", () => G.Do(new StopToolCommand(runId)),
                 ButtonKind.Ghost, G.T("ui.tools.stop")));
 
-            var bar = Ui.Bar(t.State == ToolRunState.WaitingOnOperator ? Palette.Ok : Palette.Cyan, 6);
+            var bar = Ui.Bar(t.State == ToolRunState.Holding ? Palette.Ok : Palette.Cyan, 6);
             bar.Value = t.Progress;
             _bars[t.Id] = bar;
             Body.AddChild(Ui.Card(Ui.Col(4, row, bar)));
@@ -66,7 +66,7 @@ public partial class ToolsApp : NoxWindow
 
         Body.AddChild(new HSeparator());
         Body.AddChild(Ui.Heading(G.T("ui.tools.installed")));
-        var tracker = ToolLibrary.BestOwned(S.Rig, catalog, ToolKind.Tracker);
+        var tracker = ToolLibrary.BestOwned(S.Rig, catalog, ToolKind.TraceTracker);
         // The quick start appears only when an owned tracker exists and no run of that exact
         // version is active.
         if (tracker != null && S.RunningTools.All(t => t.ToolId != tracker.Id))

@@ -49,7 +49,7 @@ public partial class WalletApp : NoxWindow
         })]));
         // Fees are fractions shown as whole percentages, e.g. 0.15 becomes "15".
         Body.AddChild(Ui.Row(8, [
-            Ui.Expand(Ui.Btn(G.T("ui.wallet.invoices"), () => Launder(LaunderingMethod.ClearInvoices),
+            Ui.Expand(Ui.Btn(G.T("ui.wallet.invoices"), () => Launder(LaunderingMethod.Invoices),
                 ButtonKind.Normal,
                 G.T("ui.wallet.invoices.hint", ("fee", (bals.InvoiceFee * 100).ToString("0")),
                     ("days", bals.InvoiceDays)))),
@@ -65,7 +65,7 @@ public partial class WalletApp : NoxWindow
             foreach (var job in S.LaunderingJobs)
             {
                 // Any method other than ClearInvoices is labelled as the mixer.
-                var kind = job.Method == LaunderingMethod.ClearInvoices ? "ui.wallet.invoices" : "ui.wallet.mixer";
+                var kind = job.Method == LaunderingMethod.Invoices ? "ui.wallet.invoices" : "ui.wallet.mixer";
                 Body.AddChild(Ui.Row(8, [
                     Ui.Text(Ui.Credits(job.Amount), 13), Ui.Text(G.T(kind), 12, Palette.Dim), Ui.Spacer(),
                     Ui.Text(G.T("ui.rig.arrives", ("day", job.ReadyDay)), 12, Palette.Warn),

@@ -281,8 +281,8 @@ public partial class Room : Node3D
             G.State.Rig.Installed.TryGetValue(slot, out var pid) && catalog.Parts.TryGetValue(pid, out var def)
                 ? def.Tier : 0;
 
-        ShowTier("Slot_CPU",      "CPU_T",      Tier(RigSlot.CPU), exclusive: true);
-        ShowTier("Slot_GPU",      "GPU_T",      Tier(RigSlot.GPU), exclusive: true);
+        ShowTier("Slot_CPU",      "CPU_T",      Tier(RigSlot.Cpu), exclusive: true);
+        ShowTier("Slot_GPU",      "GPU_T",      Tier(RigSlot.Gpu), exclusive: true);
         ShowTier("Slot_Network",  "Network_T",  Tier(RigSlot.Network), exclusive: true);
         ShowTier("Slot_Cooling",  "Cooling_T",  Tier(RigSlot.Cooling), exclusive: true);
         ShowTier("Slot_Memory",   "Memory_",    Tier(RigSlot.Memory), exclusive: false); // one RAM module per tier step
@@ -291,8 +291,8 @@ public partial class Room : Node3D
         // Tier 0 hides every security module whose suffix is 1 or higher.
         ShowTier("Slot_Security", "Security_Module_", 0, exclusive: false);
 
-        bool qpu = Has(RigSlot.QpuUnit), qpuCooling = Has(RigSlot.QpuCooling);
-        Show("QPU_Rack",        Has(RigSlot.QpuMount));
+        bool qpu = Has(RigSlot.Qpu), qpuCooling = Has(RigSlot.QpuFridge);
+        Show("QPU_Rack",        Has(RigSlot.QpuControl));
         Show("QPU_Cryostat",    qpu);
         // The can and the chandelier are mutually exclusive: which one appears depends on whether
         // QPU cooling is installed alongside the unit.
@@ -389,7 +389,7 @@ public partial class Room : Node3D
     void GoToBed()
     {
         // The bed ends the current phase behind a fade to black.
-        if (G.Sim is null || G.State.Clock.Phase != Phase.Morning || _moving) return;
+        if (G.Sim is null || G.State.Clock.Phase != Phase.Day || _moving) return;
         _moving = true;
         var tween = CreateTween();
         tween.TweenProperty(_fade, "color:a", 1.0, 0.7);
@@ -466,7 +466,7 @@ public partial class Room : Node3D
 
     public override void _Process(double delta)
     {
-        var work = G.Sim is not null && G.State.Clock.Phase == Phase.Work && G.State.Outcome == GameOutcome.InProgress;
+        var work = G.Sim is not null && G.State.Clock.Phase == Phase.Day && G.State.Outcome == GameOutcome.None;
         // The work overlay is toggled only on a change of state, so the mouse is made visible once
         // at the start of work rather than every frame.
         if (work != _workDesk.Visible)
@@ -513,7 +513,7 @@ public partial class Room : Node3D
         switch (e)
         {
             case PartInstalled: UpdateRig(); break;
-            case PhaseChanged { Phase: Phase.Morning }:
+            case PhaseChanged { Phase: Phase.Day }:
                 // These events always put the player in the chair instantly, skipping the tween,
                 // and do nothing if already seated.
                 if (!Seated) SitDown(instantly: true);
