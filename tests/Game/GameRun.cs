@@ -1,0 +1,36 @@
+using System.Diagnostics;
+using Ralnoza.Content;
+
+namespace Ralnoza.Tests.Game;
+
+/// <summary>One run of the game on the engine stand-in, played as a person plays it: the runner's
+/// text commands in, the printed screens out. Saves and settings go to a folder of the test's own.</summary>
+internal sealed record GameRun(string Output, string Error, int ExitCode, string UserDir)
+{
+    public static readonly string Root = RepoPaths.FindRepoRoot();
+
+    public static GameRun Play(IEnumerable<string> commands, string[]? args = null, string? userDir = null)
+    {
+        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        userDir ??= Directory.CreateTempSubdirectory("ralnoza-test").FullName;
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(Root, "stubs", "Godot", "bin", config, "net10.0", "Godot.dll"), .. args ?? []])
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            WorkingDirectory = Root,
+            Environment = { ["RALNOZA_USER_DIR"] = userDir },
+        };
+        using var game = Process.Start(start)!;
+        foreach (var line in commands) game.StandardInput.WriteLine(line);
+        game.StandardInput.Close();
+        var error = game.StandardError.ReadToEndAsync();
+        var output = game.StandardOutput.ReadToEnd();
+        Assert.True(game.WaitForExit(300_000));
+        return new GameRun(output, error.Result, game.ExitCode, userDir);
+    }
+
+    /// <summary>The commands that start a new game from the title form and sit down at the Nox desktop.</summary>
+    public static readonly string[] NewGame = ["click New game", "key e"];
+
+    /// <summary>The screen printed after the last command.</summary>
+    public string Screen => Output[(Output.LastIndexOf("----\n", StringComparison.Ordinal) + 5)..];
+}
