@@ -454,9 +454,27 @@ public class ProgressBar : Range
 
 public class Slider : Range
 {
+    private double _grabbed;
     public delegate void DragEndedEventHandler(bool valueChanged);
     public event DragEndedEventHandler? DragEnded;
     public Slider() => FocusMode = FocusModeEnum.All;
+
+    /// <summary>As in Godot, a left press on the (horizontal) track sets the value at that point (ValueChanged) and
+    /// its release ends the drag (DragEnded, telling whether the value changed).</summary>
+    internal override void HandleGui(InputEvent e)
+    {
+        if (e is not InputEventMouseButton { ButtonIndex: MouseButton.Left } click) return;
+        if (click.Pressed)
+        {
+            _grabbed = Value;
+            Value = MinValue + Math.Clamp(click.Position.X / Sz.X, 0, 1) * (MaxValue - MinValue);
+        }
+        else StandIn.Safe(() => DragEnded?.Invoke(Value != _grabbed));
+        AcceptEvent();
+    }
+
+    internal override string? ScreenText => $"<slider: {Value}>";
+    internal override IEnumerable<string> Names => ["slider"];
 }
 
 public class HSlider : Slider

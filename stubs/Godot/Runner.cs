@@ -11,7 +11,7 @@ namespace Godot;
 internal static class Runner
 {
     private const double Delta = 1.0 / 60;
-    private const string Help = "commands: click <text> [#n], type <text>, key <name>, wait <seconds>, quit";
+    private const string Help = "commands: click <text> [#n] [at <n>%], type <text>, key <name>, wait <seconds>, quit";
     private static Vector2 _mouse;
 
     private static int Main(string[] args)
@@ -134,9 +134,12 @@ internal static class Runner
         return null;
     }
 
-    /// <summary>A left click at the control's centre, through the input path; scroll containers scroll it into view first.</summary>
+    /// <summary>A left click at the control's centre (or "at n%" across it, as on a slider's track), through the input
+    /// path; scroll containers scroll it into view first.</summary>
     private static void Click(SceneTree tree, string text)
     {
+        var across = 0.5f;
+        if (Regex.Match(text, @"^(.*\S)\s+at\s+(\d+)%$") is { Success: true } m) (text, across) = (m.Groups[1].Value, int.Parse(m.Groups[2].Value) / 100f);
         if (Pick(tree, text) is not { } target)
         {
             Console.WriteLine($"(nothing on screen reads \"{text}\")");
@@ -150,7 +153,8 @@ internal static class Runner
                 else if (top + target.Sz.Y > scroll.Sz.Y) scroll.Scroll += top + target.Sz.Y - scroll.Sz.Y;
             }
         tree.Layout();
-        var at = target.GetGlobalRect().GetCenter();
+        var rect = target.GetGlobalRect();
+        var at = rect.Position + new Vector2(Math.Min(rect.Size.X * across, rect.Size.X - 1), rect.Size.Y / 2);
         if (!Reached(tree, target)) Console.WriteLine($"(\"{text}\" is covered there: the click goes to what is on top)");
         Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at, Relative = at - _mouse });
         _mouse = at;

@@ -33,4 +33,13 @@ internal sealed record GameRun(string Output, string Error, int ExitCode, string
 
     /// <summary>The screen printed after the last command.</summary>
     public string Screen => Output[(Output.LastIndexOf("----\n", StringComparison.Ordinal) + 5)..];
+
+    /// <summary>The screen printed before the first command ([0]) and after each one.</summary>
+    public string[] Screens => [.. Output.Split("----\n")[1..].Select(s => s.Split("\n> ")[0])];
+
+    /// <summary>A text as the game shows it in English (<see cref="De"/>: in German).</summary>
+    public static string T(string key, params (string, object)[] args) => En.Format(key, args);
+
+    public static readonly LocCatalog En = LocCatalog.FromFile("en", Path.Combine(Root, "game", "locale", "en.json"));
+    public static readonly LocCatalog De = LocCatalog.FromFile("de", Path.Combine(Root, "game", "locale", "de.json"));
 }

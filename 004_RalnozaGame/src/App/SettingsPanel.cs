@@ -29,15 +29,15 @@ public partial class SettingsPanel : VBoxContainer
     private void Rebuild()
     {
         Ui.Clear(this);
-        // The captured settings record is the snapshot for every handler built below; each one
-        // produces a changed copy with "with".
+        // The captured settings record only marks the selected choices; each handler below copies
+        // G.Settings as it is when pressed, since a slider moves without a rebuild.
         var settings = G.Settings;
 
         // Sprache.
         AddChild(Ui.Heading(G.T("ui.settings.language")));
         AddChild(Ui.Row(8,
-            Choice("English", settings.Language == "en", () => Change(settings with { Language = "en" })),
-            Choice("Deutsch", settings.Language == "de", () => Change(settings with { Language = "de" })),
+            Choice("English", settings.Language == "en", () => Change(G.Settings with { Language = "en" })),
+            Choice("Deutsch", settings.Language == "de", () => Change(G.Settings with { Language = "de" })),
             Ui.Spacer()));
 
         // Lautstärke.
@@ -48,8 +48,8 @@ public partial class SettingsPanel : VBoxContainer
         // Anzeige.
         AddChild(Ui.Heading(G.T("ui.settings.display")));
         AddChild(Ui.Row(8,
-            Choice(G.T("ui.settings.windowed"), settings.Window == WindowMode.Windowed, () => Change(settings with { Window = WindowMode.Windowed })),
-            Choice(G.T("ui.settings.fullscreen"), settings.Window == WindowMode.Fullscreen, () => Change(settings with { Window = WindowMode.Fullscreen })),
+            Choice(G.T("ui.settings.windowed"), settings.Window == WindowMode.Windowed, () => Change(G.Settings with { Window = WindowMode.Windowed })),
+            Choice(G.T("ui.settings.fullscreen"), settings.Window == WindowMode.Fullscreen, () => Change(G.Settings with { Window = WindowMode.Fullscreen })),
             Ui.Spacer()));
         // Window sizes only show in windowed mode; choosing fullscreen rebuilds and hides them.
         if (settings.Window == WindowMode.Windowed)
@@ -61,7 +61,7 @@ public partial class SettingsPanel : VBoxContainer
             {
                 // A size counts as selected only when width and height both match.
                 row.AddChild(Choice($"{width} × {height}", settings.WindowWidth == width && settings.WindowHeight == height,
-                    () => Change(settings with { WindowWidth = width, WindowHeight = height })));
+                    () => Change(G.Settings with { WindowWidth = width, WindowHeight = height })));
             }
             row.AddChild(Ui.Spacer());
             AddChild(row);
