@@ -6,7 +6,7 @@ namespace Ralnoza.Tests.Core;
 public class SaveSlotsTests
 {
     /// <summary>Saves in memory; each write gets a later stamp, as a file's modification time.</summary>
-    private sealed class Memory : ISaveStorage
+    internal sealed class Memory : ISaveStorage
     {
         public readonly Dictionary<string, (string Text, long Stamp)> Files = [];
         private long _clock;

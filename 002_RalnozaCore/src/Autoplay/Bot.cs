@@ -327,7 +327,8 @@ public sealed class BalanceBot : IDisposable
 
     /// <summary>The careful policy looks before it leaps: connected to a host it has not scanned,
     /// it runs the best scanner it owns; connected to one it has scanned, it disconnects. With no
-    /// connection the bot routes to the first known host it has not scanned. The reckless policy
+    /// connection the bot routes to the first known host it has not scanned and holds no admin
+    /// login for (there the advisor's log cleanup would only send it away again). The reckless policy
     /// never scans.</summary>
     private bool Scout()
     {
@@ -345,7 +346,7 @@ public sealed class BalanceBot : IDisposable
         }
         var unscanned = State.Player.KnownHosts.Select(id => State.World.Hosts.GetValueOrDefault(id))
             .OfType<Host>().Where(h => h.Kind != HostKind.HomeNetwork && h.OrgId != "org.aurelia"
-                                       && !State.Player.ScannedHosts.Contains(h.Id))
+                                       && !State.Player.ScannedHosts.Contains(h.Id) && !ConnectionSystem.HasAdmin(State, h))
             .OrderBy(h => h.Address, StringComparer.Ordinal).ThenBy(h => h.Id, StringComparer.Ordinal).FirstOrDefault();
         return unscanned is not null && _execute(new ConnectCommand(ScriptedAdvisor.RouteTo(State, Catalog, unscanned))).Ok;
     }

@@ -239,7 +239,7 @@ public partial class E2EDriver : Node
 
         Check("the loaded game is the game that was saved",
               G.State.Clock.Day == day && G.State.Player.CleanCredits == clean &&
-              G.State.Story.Missions.Count == missions && G.State.Clock.Phase == Phase.Evening);
+              G.State.Story.Missions.Count == missions && G.State.Clock.Phase == Phase.Night);
     }
 
     async Task RentQubits()
