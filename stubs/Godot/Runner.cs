@@ -11,7 +11,7 @@ namespace Godot;
 internal static class Runner
 {
     private const double Delta = 1.0 / 60;
-    private const string Help = "commands: click <text> [#n] [at <n>%], type <text>, key <name>, wait <seconds>, quit";
+    private const string Help = "commands: click <text> [#n] [at <n>%], type <text>, key <name>, move <dx> <dy>, wait <seconds>, quit";
     private static Vector2 _mouse;
 
     private static int Main(string[] args)
@@ -48,6 +48,12 @@ internal static class Runner
                 case "click": Click(tree, rest); break;
                 case "type": Type(tree, rest); break;
                 case "key": Press(rest); break;
+                case "move" when rest.Split(' ') is [var dx, var dy] && float.TryParse(dx, CultureInfo.InvariantCulture, out var x)
+                                                                   && float.TryParse(dy, CultureInfo.InvariantCulture, out var y):
+                    // The mouse moved by that much, as when looking around with it captured.
+                    _mouse += new Vector2(x, y);
+                    Input.ParseInputEvent(new InputEventMouseMotion { Position = _mouse, GlobalPosition = _mouse, Relative = new Vector2(x, y) });
+                    break;
                 case "wait" when double.TryParse(rest, CultureInfo.InvariantCulture, out var seconds):
                     Run(tree, (int)Math.Round(seconds / Delta));
                     break;

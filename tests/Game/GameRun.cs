@@ -9,7 +9,7 @@ internal sealed record GameRun(string Output, string Error, int ExitCode, string
 {
     public static readonly string Root = RepoPaths.FindRepoRoot();
 
-    public static GameRun Play(IEnumerable<string> commands, string[]? args = null, string? userDir = null)
+    public static GameRun Play(IEnumerable<string> commands, string[]? args = null, string? userDir = null, (string, string)[]? env = null)
     {
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         userDir ??= Directory.CreateTempSubdirectory("ralnoza-test").FullName;
@@ -19,6 +19,7 @@ internal sealed record GameRun(string Output, string Error, int ExitCode, string
             WorkingDirectory = Root,
             Environment = { ["RALNOZA_USER_DIR"] = userDir },
         };
+        foreach (var (name, value) in env ?? []) start.Environment[name] = value;
         using var game = Process.Start(start)!;
         foreach (var line in commands) game.StandardInput.WriteLine(line);
         game.StandardInput.Close();

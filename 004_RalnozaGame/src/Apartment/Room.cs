@@ -389,17 +389,15 @@ public partial class Room : Node3D
     void GoToBed()
     {
         // The bed ends the current phase behind a fade to black.
-        if (G.Sim is null || G.State.Clock.Phase != Phase.Day || _moving) return;
+        if (G.Sim is null || G.State.Clock.Phase != Phase.Night || _moving) return;
         _moving = true;
         var tween = CreateTween();
         tween.TweenProperty(_fade, "color:a", 1.0, 0.7);
         // The phase ends while the screen is fully black, then stays black 0.6 s before fading
-        // back in.
-        tween.TweenCallback(Callable.From(() => G.Do(new EndPhaseCommand())));
+        // back in. _moving is released just before, so the morning can put you in the chair.
+        tween.TweenCallback(Callable.From(() => { _moving = false; G.Do(new EndPhaseCommand()); }));
         tween.TweenInterval(0.6);
         tween.TweenProperty(_fade, "color:a", 0.0, 0.9);
-        // _moving is released only after the fade-in, so nothing else can start during the cut.
-        tween.TweenCallback(Callable.From(() => _moving = false));
     }
 
     public override void _UnhandledInput(InputEvent @event)

@@ -64,8 +64,8 @@ namespace Ralnoza.Game.Os.Nox
                         Chain(c.Trail),
                         Ui.Wrapped(verdict, 13, c.NextStep switch
                         {
-                            CaseForecast.Identified => Palette.Ok,
-                            CaseForecast.GoesCold   => Palette.Danger,
+                            CaseForecast.Identified => Palette.Danger,
+                            CaseForecast.GoesCold   => Palette.Ok,
                             _                       => Palette.Warn,
                         }),
                         reach,
