@@ -11,11 +11,11 @@ namespace Ralnoza.Tests.Content;
 /// <summary>The game's own data in game/, read the way GameRoot reads it.</summary>
 public class ContentPackTests
 {
-    private static readonly ContentPack Pack = ContentPack.Load(
+    internal static readonly ContentPack Pack = ContentPack.Load(
         relative => File.ReadAllText(Path.Combine(RepoPaths.ContentDirectory(), relative)));
 
-    private static Simulation NewGame(ulong seed = 20351110) =>
-        NewGameFactory.Create(Pack, new NewGameOptions(seed, "Alex Kim", "nullroute"));
+    internal static Simulation NewGame(Difficulty difficulty = Difficulty.Operator) =>
+        NewGameFactory.Create(Pack, new NewGameOptions(20351110, "Alex Kim", "nullroute", difficulty));
 
     [Fact]
     public void A_new_game_opens_the_first_mission_offers_its_contract_and_knows_the_relays()

@@ -1,6 +1,6 @@
-using Ralnoza.Content;
 using Ralnoza.Core;
 using Ralnoza.Core.World;
+using Ralnoza.Tests.Content;
 
 namespace Ralnoza.Tests.Core;
 
@@ -10,12 +10,10 @@ public class NightRulesTests
     private const string Entry = "relay.lattice.entry", Rvk = "relay.reykjavik", Proving = "host.lattice.proving",
         Poly = "host.polytechnic.records", Gateway = "host.meridian.gateway", Vault = "host.meridian.vault";
 
-    private static readonly ContentPack Pack = ContentPack.Load(r => File.ReadAllText(Path.Combine(RepoPaths.ContentDirectory(), r)));
-
     /// <summary>A new game on the real pack that knows every host, owns the given tools and has money.</summary>
     internal static Simulation Game(params string[] tools)
     {
-        var sim = NewGameFactory.Create(Pack, new NewGameOptions(20351110, "Alex Kim", "nullroute"));
+        var sim = ContentPackTests.NewGame();
         sim.State.Player.KnownHosts.UnionWith(sim.State.World.Hosts.Keys);
         sim.State.Rig.Software.UnionWith(tools.Select(t => "tool." + t));
         sim.State.Player.CleanCredits = 10_000;

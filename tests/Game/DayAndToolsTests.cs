@@ -1,7 +1,6 @@
-using Ralnoza.Content;
 using Ralnoza.Core;
 using Ralnoza.Core.DayJob;
-using Ralnoza.Core.Persistence;
+using Ralnoza.Tests.Content;
 using static Ralnoza.Tests.Game.GameRun;
 
 namespace Ralnoza.Tests.Game;
@@ -10,17 +9,12 @@ namespace Ralnoza.Tests.Game;
 /// the terminal, the script editor and MOTE.</summary>
 public class DayAndToolsTests
 {
-    private static readonly ContentPack Pack = ContentPack.Load(relative => File.ReadAllText(Path.Combine(RepoPaths.ContentDirectory(), relative)));
-
     /// <summary>A game set up in code and saved where the title's Continue finds it; the commands play on from there.</summary>
     private static GameRun From(Action<Simulation> setup, IEnumerable<string> commands, string? settings = null, (string, string)[]? env = null)
     {
-        var sim = NewGameFactory.Create(Pack, new NewGameOptions(20351110, "Alex Kim", "nullroute"));
+        var sim = ContentPackTests.NewGame();
         setup(sim);
-        var dir = Directory.CreateTempSubdirectory("ralnoza-test").FullName;
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "saves")).FullName, "manual-test.json"), SaveGame.Serialize(sim.State));
-        if (settings != null) File.WriteAllText(Path.Combine(dir, "settings.cfg"), settings);
-        return Play(["click Continue", .. commands], userDir: dir, env: env);
+        return Continue(sim.State, commands, settings, env);
     }
 
     /// <summary>The night before a work day whose tickets and chat the story has queued; the commands sit down and sleep first.</summary>

@@ -1,10 +1,9 @@
-using Ralnoza.Content;
 using Ralnoza.Core;
 using Ralnoza.Core.Contracts;
 using Ralnoza.Core.Manual;
-using Ralnoza.Core.Persistence;
 using Ralnoza.Core.Story;
 using Ralnoza.Core.World;
+using Ralnoza.Tests.Content;
 using static Ralnoza.Tests.Game.GameRun;
 
 namespace Ralnoza.Tests.Game;
@@ -13,16 +12,12 @@ namespace Ralnoza.Tests.Game;
 /// market, rig, decrypt, wallet, mail, journal, docket and manual, each through its window.</summary>
 public class DesktopTests
 {
-    private static readonly ContentPack Pack = ContentPack.Load(relative => File.ReadAllText(Path.Combine(RepoPaths.ContentDirectory(), relative)));
-
     /// <summary>A night set up in code and autosaved where the title's Continue finds it; the commands play on, seated.</summary>
     private static GameRun From(Action<Simulation> setup, IEnumerable<string> commands, Difficulty difficulty = Difficulty.Operator)
     {
-        var sim = NewGameFactory.Create(Pack, new NewGameOptions(20351110, "Alex Kim", "nullroute", difficulty));
+        var sim = ContentPackTests.NewGame(difficulty);
         setup(sim);
-        var dir = Directory.CreateTempSubdirectory("ralnoza-test").FullName;
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "saves")).FullName, $"auto-{sim.State.Seed:x16}-1.json"), SaveGame.Serialize(sim.State));
-        return Play(["click Continue", "key e", .. commands], userDir: dir);
+        return Continue(sim.State, ["key e", .. commands]);
     }
 
     private static string Cr(long amount) => amount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture).Replace(",", "\u2009") + " cr";
@@ -187,7 +182,7 @@ public class DesktopTests
     [Fact]
     public void Manual_shows_each_section_with_the_figures_of_the_balance()
     {
-        var money = ManualBuilder.Build(Pack.Catalog).Single(s => s.Id == "money");
+        var money = ManualBuilder.Build(ContentPackTests.Pack.Catalog).Single(s => s.Id == "money");
         var run = Play([.. NewGame, "click Manual", $"click {En.Format(money.Title)}"]);
 
         Assert.Contains(T("manual.basics.title"), run.Screens[3]);

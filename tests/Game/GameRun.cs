@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using Ralnoza.Content;
+using Ralnoza.Core;
+using Ralnoza.Core.Persistence;
 
 namespace Ralnoza.Tests.Game;
 
@@ -27,6 +29,15 @@ internal sealed record GameRun(string Output, string Error, int ExitCode, string
         var output = game.StandardOutput.ReadToEnd();
         Assert.True(game.WaitForExit(300_000));
         return new GameRun(output, error.Result, game.ExitCode, userDir);
+    }
+
+    /// <summary>Plays on from a game set up in code: saved where the title's Continue finds it, then continued.</summary>
+    public static GameRun Continue(GameState state, IEnumerable<string> commands, string? settings = null, (string, string)[]? env = null)
+    {
+        var dir = Directory.CreateTempSubdirectory("ralnoza-test").FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "saves")).FullName, $"auto-{state.Seed:x16}-1.json"), SaveGame.Serialize(state));
+        if (settings != null) File.WriteAllText(Path.Combine(dir, "settings.cfg"), settings);
+        return Play(["click Continue", .. commands], userDir: dir, env: env);
     }
 
     /// <summary>The commands that start a new game from the title form and sit down at the Nox desktop.</summary>

@@ -1,5 +1,4 @@
 using Ralnoza.Core;
-using Ralnoza.Core.Persistence;
 using Ralnoza.Tests.Core;
 using static Ralnoza.Tests.Game.GameRun;
 
@@ -14,9 +13,7 @@ public class NightOpsTests
     {
         var sim = NightRulesTests.Game(tools);
         setup(sim.State);
-        var dir = Directory.CreateTempSubdirectory("ralnoza-test").FullName;
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "saves")).FullName, "manual-night.json"), SaveGame.Serialize(sim.State));
-        return Play(["click Continue", "key e", .. commands], userDir: dir);
+        return Continue(sim.State, ["key e", .. commands]);
     }
 
     private static readonly Action<GameState> PolyAdmin =
